@@ -182,7 +182,7 @@ namespace SnapDisplayCompanion
 
             // 7. Help Button
             btnHelp = new Button();
-            btnHelp.Text = "🛡️ Verification & Setup Guide";
+            btnHelp.Text = "🛡️ Verification && Setup Guide";
             btnHelp.Location = new Point(268, 230);
             btnHelp.Size = new Size(232, 36);
             btnHelp.BackColor = btnSlate;
@@ -207,7 +207,7 @@ namespace SnapDisplayCompanion
 
             // 9. Footer Label
             lblFooter = new Label();
-            lblFooter.Text = "🔒 Microsoft IddCx Virtual Display Driver • 100% Offline & Private • Zero Lag";
+            lblFooter.Text = "🔒 Microsoft IddCx Virtual Display Driver • 100% Offline && Private • Zero Lag";
             lblFooter.Font = new Font("Segoe UI", 8.5f, FontStyle.Regular);
             lblFooter.ForeColor = textDim;
             lblFooter.Location = new Point(24, 435);
