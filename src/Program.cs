@@ -372,7 +372,7 @@ namespace SnapDisplayCompanion
                     if (File.Exists(nefconPath) && File.Exists(infPath))
                     {
                         AppendLog("Creating virtual display hardware device (Root\\MttVDD)...");
-                        RunSilentCommand(nefconPath, $"install \"{infPath}\" Root\\MttVDD");
+                        RunSilentCommand(nefconPath, "--create-device-node --hardware-id Root\\MttVDD --class-name Display --class-guid {4D36E968-E325-11CE-BFC1-08002BE10318}");
                     }
                     else
                     {
