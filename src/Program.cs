@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace SnapDisplayCompanion
@@ -230,7 +231,10 @@ namespace SnapDisplayCompanion
         {
             if (txtLog.InvokeRequired)
             {
-                txtLog.Invoke(new Action<string>(AppendLog), message);
+                if (txtLog.IsHandleCreated)
+                {
+                    txtLog.Invoke(new Action<string>(AppendLog), message);
+                }
             }
             else
             {
@@ -279,6 +283,7 @@ namespace SnapDisplayCompanion
         {
             btnActivate.Enabled = false;
             btnDeactivate.Enabled = false;
+            statusTimer.Stop();
             AppendLog("Starting Virtual Second Monitor activation...");
 
             ThreadPool.QueueUserWorkItem(state =>
@@ -342,15 +347,6 @@ namespace SnapDisplayCompanion
                                 store.Close();
                             }
 
-                            using (X509Store rootStore = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
-                            {
-                                rootStore.Open(OpenFlags.ReadWrite);
-                                foreach (X509Certificate2 cert in certCollection)
-                                {
-                                    rootStore.Add(cert);
-                                }
-                                rootStore.Close();
-                            }
                             AppendLog("Certificates installed to Trusted Publisher store.");
                         }
                         catch (Exception ex)
@@ -377,6 +373,7 @@ namespace SnapDisplayCompanion
                     else
                     {
                         AppendLog("Notice: nefconc.exe not found at: " + nefconPath);
+                        return;
                     }
 
                     AppendLog("Waiting 3 seconds for Windows DWM display topology initialization...");
@@ -392,10 +389,14 @@ namespace SnapDisplayCompanion
                 }
                 finally
                 {
-                    this.Invoke(new Action(() =>
+                    if (this.IsHandleCreated)
                     {
-                        RefreshDisplayStatus();
-                    }));
+                        this.Invoke(new Action(() =>
+                        {
+                            statusTimer.Start();
+                            RefreshDisplayStatus();
+                        }));
+                    }
                 }
             });
         }
@@ -404,6 +405,7 @@ namespace SnapDisplayCompanion
         {
             btnActivate.Enabled = false;
             btnDeactivate.Enabled = false;
+            statusTimer.Stop();
             AppendLog("Removing Virtual Display Device node...");
 
             ThreadPool.QueueUserWorkItem(state =>
@@ -432,10 +434,14 @@ namespace SnapDisplayCompanion
                 }
                 finally
                 {
-                    this.Invoke(new Action(() =>
+                    if (this.IsHandleCreated)
                     {
-                        RefreshDisplayStatus();
-                    }));
+                        this.Invoke(new Action(() =>
+                        {
+                            statusTimer.Start();
+                            RefreshDisplayStatus();
+                        }));
+                    }
                 }
             });
         }
@@ -454,9 +460,10 @@ namespace SnapDisplayCompanion
 
                 using (Process p = Process.Start(psi))
                 {
-                    string output = p.StandardOutput.ReadToEnd();
+                    p.BeginErrorReadLine();
+                    Task<string> output = p.StandardOutput.ReadToEndAsync();
                     p.WaitForExit(10000);
-                    return output;
+                    return output.Wait(10000) ? output.Result : string.Empty;
                 }
             }
             catch (Exception ex)

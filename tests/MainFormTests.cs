@@ -47,6 +47,11 @@ namespace SnapDisplayCompanion.Tests
                     Assert.True(store.Certificates.Contains(standIn[0]));
                     store.Remove(standIn[0]);
                 }
+                using (X509Store root = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
+                {
+                    root.Open(OpenFlags.ReadOnly);
+                    Assert.False(root.Certificates.Contains(standIn[0]));
+                }
 
                 Click(form, "btnDeactivate", "SUCCESS: Virtual Second Monitor removed from Windows.");
                 Assert.DoesNotContain("MttVDD", Xrandr("--listmonitors"));
@@ -64,9 +69,8 @@ namespace SnapDisplayCompanion.Tests
             {
                 using (MainForm form = ShowForm())
                 {
-                    Click(form, "btnActivate", "SUCCESS! Virtual Second Monitor is active.");
+                    Click(form, "btnActivate", "Notice: nefconc.exe not found at: " + nefconPath);
                     Assert.Equal(File.ReadAllText(settingsSource), File.ReadAllText(SettingsTarget));
-                    Assert.Contains("Notice: nefconc.exe not found at: " + nefconPath, Field<TextBox>(form, "txtLog").Text);
                     Assert.DoesNotContain("MttVDD", Xrandr("--listmonitors"));
 
                     Xrandr("--setmonitor MttVDD 1920/508x1080/286+1280+0 none");
